@@ -149,6 +149,7 @@ namespace fenlaRix.WFHistory
             foreach (SPListItem listItem in taskList.Items)
             {
                 int id = -1;
+                invalidItemExist = false; //each task is matched on its own xLink
                 if (ChecklistItemXLinkExist(listItem)) //if xlink activity is completed
                 {
                     try
