@@ -45,7 +45,7 @@ namespace Microsoft.SharePoint
 
         public bool AllowUnsafeUpdates { get; set; }
         public string Url { get; private set; }
-        public string MasterUrl { get; set; }
+        public string MasterUrl { get; private set; }
         public SPListCollection Lists { get; private set; }
     }
 
