@@ -150,6 +150,8 @@ namespace fenlaRix.WFHistory.Tests
 
             Assert.Contains("Item 999 does not exist", page);
             Assert.Contains("at fenlaRix.WFHistory.HistoryPage.DisplayWorkflowInfo", page);
+            //the trace's "in <module id>:0" is shown as text, not taken for markup
+            Assert.Matches("DisplayWorkflowInfo \\(\\) \\[0x[0-9a-f]+\\] in &lt;[0-9a-f]+&gt;:0", page);
             Assert.DoesNotContain("Workflow Information", page);
         }
     }

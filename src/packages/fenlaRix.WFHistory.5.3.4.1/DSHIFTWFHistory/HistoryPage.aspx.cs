@@ -83,7 +83,7 @@ namespace fenlaRix.WFHistory
             }
             catch (Exception ex)
             {
-                return new StringBuilder(ex.Message.ToString() + " - " + ex.StackTrace.ToString());
+                return new StringBuilder(HttpUtility.HtmlEncode(ex.Message.ToString() + " - " + ex.StackTrace.ToString()));
             }
         }
 
