@@ -4,7 +4,7 @@
 # PORT defaults to 8080; SITE_ROOT, the web root, to a new temporary folder.
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
-page=$here/src/packages/fenlaRix.WFHistory.5.3.4.1/DSHIFTWFHistory
+page=$here/src/fenlaRix.WFHistory
 port=${PORT:-8080}
 root=${SITE_ROOT:-$(mktemp -d)}
 
