@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using System.Web;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Workflow;
-using System.Data.SqlClient;
-using System.Data;
 
 namespace fenlaRix.WFHistory
 {
@@ -23,9 +21,7 @@ namespace fenlaRix.WFHistory
         //Now showing three tables containing : 1. Workflow Info 2.Tasks for that workflow 3.Workflow History
         protected override void OnLoad(EventArgs e)
         {
-            StringBuilder builderOuterTable = new StringBuilder();
-            builderOuterTable = DisplayWorkflowInfo();
-            lblHistory.InnerHtml = builderOuterTable.ToString();
+            lblHistory.InnerHtml = DisplayWorkflowInfo().ToString();
             base.OnLoad(e);
         }
 
@@ -44,7 +40,6 @@ namespace fenlaRix.WFHistory
                 SPListItem listItem = migratedWorkflowInfoList.GetItemById(Convert.ToInt32(this.Context.Request.QueryString["ID"])); //ID is Item ID not workflow ID
                 SPList taskList = null;
                 SPList historyList = null;
-                string s = web.Url;
                 var wfListID = listItem["WorkflowListID"].ToString();
                 var wfItemID = listItem["WorkflowItemID"].ToString(); //item uder which workflow is running
                 var wfAuthor = listItem["WorkflowAuthor"].ToString();
@@ -83,7 +78,7 @@ namespace fenlaRix.WFHistory
             }
             catch (Exception ex)
             {
-                return new StringBuilder(HttpUtility.HtmlEncode(ex.Message.ToString() + " - " + ex.StackTrace.ToString()));
+                return new StringBuilder(HttpUtility.HtmlEncode(ex.Message + " - " + ex.StackTrace));
             }
         }
 
@@ -136,7 +131,7 @@ namespace fenlaRix.WFHistory
             List<string> fieldNameList = new List<string>();
             int itemCount = 0;
             bool invalidItemExist = false;            
-            StringBuilder builderTaskTable = new StringBuilder();
+            StringBuilder builderTaskTable;
 
             fieldNameList.Add("Assigned To");
             fieldNameList.Add("Title");
@@ -163,8 +158,8 @@ namespace fenlaRix.WFHistory
                         string  listandItemId = xlinkURL.Replace(web.Url, "");
                         string itemidfromWorkflowTask = listandItemId.Split('/')[2];
                         listandItemId = listandItemId.Split('/')[1];
-                        string itemname = itemName.ToString().Split(',')[1].Trim();
-                        string listInWorkflowTask = listName.ToString().Split(',')[1].Trim();
+                        string itemname = itemName.Split(',')[1].Trim();
+                        string listInWorkflowTask = listName.Split(',')[1].Trim();
                         if (!((itemname == xlink || itemname == itemidfromWorkflowTask) && listandItemId == listInWorkflowTask))                          
                         invalidItemExist = false;                                                
                         else
@@ -287,7 +282,7 @@ namespace fenlaRix.WFHistory
 
                 if (isCompleted)
                 {
-                    if (listItem["wfhPrimaryItemID"].ToString() == itemID && listItem["wfhListID"].ToString() == listID.ToString() && isCompleted) //check if work-flow history is related to current process
+                    if (listItem["wfhPrimaryItemID"].ToString() == itemID && listItem["wfhListID"].ToString() == listID && isCompleted) //check if work-flow history is related to current process
                     {
                         itemCount++;
 
@@ -329,7 +324,6 @@ namespace fenlaRix.WFHistory
         //Creating a empty grid to add task info 
         private StringBuilder CreateDataGridOnPage(List<string> listItemFieldNames, String tableType)
         {
-            DataTable dTable = new DataTable();
             StringBuilder builderTaskTable = new StringBuilder();
             
             builderTaskTable.Append("<table id='' class='ms-listviewtable' width='100%' cellspacing='0' cellpadding='1' border='0' dir='None' summary=" + tableType + "><tbody><tr valign='TOP' class='ms-viewheadertr'>");            
