@@ -130,7 +130,7 @@ namespace fenlaRix.WFHistory
             List<string> fieldValueList = new List<string>();
             List<string> fieldNameList = new List<string>();
             int itemCount = 0;
-            bool invalidItemExist = false;            
+            bool xLinkMatchesItem = false;            
             StringBuilder builderTaskTable;
 
             fieldNameList.Add("Assigned To");
@@ -144,7 +144,7 @@ namespace fenlaRix.WFHistory
             foreach (SPListItem listItem in taskList.Items)
             {
                 int id = -1;
-                invalidItemExist = false; //each task is matched on its own xLink
+                xLinkMatchesItem = false; //each task is matched on its own xLink
                 if (ChecklistItemXLinkExist(listItem)) //if xlink activity is completed
                 {
                     try
@@ -161,12 +161,12 @@ namespace fenlaRix.WFHistory
                         string itemname = itemName.Split(',')[1].Trim();
                         string listInWorkflowTask = listName.Split(',')[1].Trim();
                         if (!((itemname == xlink || itemname == itemidfromWorkflowTask) && listandItemId == listInWorkflowTask))                          
-                        invalidItemExist = false;                                                
+                        xLinkMatchesItem = false;                                                
                         else
-                            invalidItemExist = true;
+                            xLinkMatchesItem = true;
                        
                     }
-                    if ((Convert.ToInt32(itemID) == id || invalidItemExist) && (workflowName.Contains(listItem["Workflow Name"].ToString())))//if task is related to the entry in workflow(given using itemID)
+                    if ((Convert.ToInt32(itemID) == id || xLinkMatchesItem) && (workflowName.Contains(listItem["Workflow Name"].ToString())))//if task is related to the entry in workflow(given using itemID)
                     {
                         itemCount++;
                         
@@ -229,7 +229,7 @@ namespace fenlaRix.WFHistory
             string assoctionID = string.Empty;
             List<string> fieldValueList = new List<string>();
             List<string> fieldNameList = new List<string>();
-            StringBuilder builderTaskTable = new StringBuilder();
+            StringBuilder builderHistoryTable = new StringBuilder();
 
             fieldNameList.Add("Date Occured");
             fieldNameList.Add("Event Type");
@@ -238,7 +238,7 @@ namespace fenlaRix.WFHistory
             fieldNameList.Add("OutCome");
 
             //Constructing Workflow History table
-            builderTaskTable.Append("<table width='100%' cellspacing='0' cellpadding='0' border='0' style='padding-top:2px'><tbody>"
+            builderHistoryTable.Append("<table width='100%' cellspacing='0' cellpadding='0' border='0' style='padding-top:2px'><tbody>"
             + "<tr><td valign='top' style='padding: 4px;' class='ms-linksectionheader' colspan='2'>Workflow History</td></tr>"
             + "<tr><td valign='top' class='ms-descriptiontext' style='padding-left: 7px;padding-top: 0px;padding-bottom: 7px;'><div style='font-size: 2pt'><br></div>"
             + "<span id='ctl00_PlaceHolderMain_labelTaskSection'>The following events have occurred in this workflow. "
@@ -259,11 +259,11 @@ namespace fenlaRix.WFHistory
                 //do nothing
             }
 
-            builderTaskTable.Append(CreateDataGridOnPage(fieldNameList, "Workflow History")); //create a grid "history table" to store info of the task of each workflow
+            builderHistoryTable.Append(CreateDataGridOnPage(fieldNameList, "Workflow History")); //create a grid "history table" to store info of the task of each workflow
 
             foreach (SPListItem listItem in historyList.Items)
             {
-                bool isCompleted = true;
+                bool hasItemAndListID = true;
 
                 //Check if the ItemID and ListID in as Workflow History Items Properties are the MigratedWorkflowInfo List Item
                 //for which the current click of "History" button has been pressed
@@ -273,16 +273,16 @@ namespace fenlaRix.WFHistory
                     string listIDRelatedWithWF = listItem["wfhListID"].ToString(); // list id on which current workflow is running
                    
 
-                    isCompleted = true;
+                    hasItemAndListID = true;
                 }
                 catch (Exception)
                 {
-                    isCompleted = false;
+                    hasItemAndListID = false;
                 }
 
-                if (isCompleted)
+                if (hasItemAndListID)
                 {
-                    if (listItem["wfhPrimaryItemID"].ToString() == itemID && listItem["wfhListID"].ToString() == listID && isCompleted) //check if work-flow history is related to current process
+                    if (listItem["wfhPrimaryItemID"].ToString() == itemID && listItem["wfhListID"].ToString() == listID && hasItemAndListID) //check if work-flow history is related to current process
                     {
                         itemCount++;
 
@@ -311,14 +311,14 @@ namespace fenlaRix.WFHistory
                         else
                             fieldValueList.Add(string.Empty);
 
-                        builderTaskTable = AddRowInTasksDataGrid(fieldValueList, fieldNameList, builderTaskTable);
+                        builderHistoryTable = AddRowInTasksDataGrid(fieldValueList, fieldNameList, builderHistoryTable);
                         
                         fieldValueList.Clear();
                     }
                 }
             }
 
-            return builderTaskTable;
+            return builderHistoryTable;
         }
 
         //Creating a empty grid to add task info 
